@@ -29,6 +29,7 @@ namespace TcpTransmissionTool
                 {
                     userToken.AsyncSocketInvokeElement = new ModbusRtuSocketProtocol(asyncSocketServer, userToken , SvrInfo);
               });
+                AsyncSocketSvr.Start();
                 Started = true;
             }
             catch (Exception)
