@@ -11,6 +11,7 @@ namespace TcpTransmissionTool
         [STAThread]
         static void Main()
         {
+            log4net.Config.BasicConfigurator.Configure();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new Form2());
