@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using System.Linq;
+using MySqlite;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace TcpTransmissionTool.Tests
+{
+    public class SettingsTests
+    {
+        [Fact]
+        public void SetServerInfoIsSavedAndUsedAtTheNextStart()
+        {
+            int newPort = Form2Host.FreePort();
+            string dir;
+            using (var host = new Form2Host(Form2Host.Local()))
+            {
+                dir = host.Dir;
+                host.Type("SetServerInfo");
+                host.Type("SetServerInfo {\"Ip\":\"127.0.0.1\",\"Port\":" + newPort + "}");
+                Assert.True(host.WaitForOutput("\"Port\":" + newPort));
+                // the start pushes once, the call without an argument changes nothing
+                Assert.Equal(2, host.Output.Split('\n').Count(l => l.StartsWith("({")));
+            }
+            var saved = JsonConvert.DeserializeObject<ServerInfo>(SqliteKeyValues.Query(new DbHelper(Path.Combine(dir, "sqlite.data")))["ServerInfo"]);
+            Assert.Equal(newPort, saved.Port);
+            using (new Form2Host(null, dir))
+            using (var client = Form2Host.Connect("127.0.0.2", newPort))
+            {
+                Assert.True(client.Connected);
+            }
+        }
+
+        private static DbHelper NewDatabase()
+        {
+            var db = new DbHelper(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".data"));
+            db.CreateDatabase();
+            db.CreateTable(typeof(SqliteKeyValues));
+            return db;
+        }
+
+        [Fact]
+        public void SavingAKeyTwiceKeepsOneRowWithTheNewerValue()
+        {
+            DbHelper db = NewDatabase();
+            Assert.True(SqliteKeyValues.Save(db, "ServerInfo", "old"));
+            Assert.True(SqliteKeyValues.Save(db, "ServerInfo", "new"));
+            var rows = db.Query(new SqliteKeyValues());
+            Assert.Equal("new", Assert.Single(rows).Value);
+        }
+
+        [Fact]
+        public void QueryByNameQuotesAValueWithAQuote()
+        {
+            DbHelper db = NewDatabase();
+            SqliteKeyValues.Save(db, "it's", "1");
+            SqliteKeyValues.Save(db, "its", "2");
+            Assert.Equal("1", Assert.Single(db.QueryByName(new SqliteKeyValues(), "Key", "it's")).Value);
+        }
+
+        [Fact]
+        public void QueryGivesAnEmptyListWhenTheColumnsDoNotMatchTheClass()
+        {
+            var db = new DbHelper(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".data"));
+            db.CreateDatabase();
+            db.CreateTable(typeof(OneColumn.SqliteKeyValues));
+            db.Insert(new OneColumn.SqliteKeyValues { Key = "a" });
+            Assert.Empty(db.Query(new SqliteKeyValues()));
+        }
+    }
+}
+
+namespace TcpTransmissionTool.Tests.OneColumn
+{
+    // the settings table as an older class with one column less
+    public class SqliteKeyValues
+    {
+        public string Key { get; set; }
+    }
+}
