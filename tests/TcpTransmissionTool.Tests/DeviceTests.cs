@@ -6,11 +6,6 @@ namespace TcpTransmissionTool.Tests
 {
     public class DeviceTests
     {
-        private static byte[] Hex(string hex)
-        {
-            return System.Array.ConvertAll(hex.Split(' '), b => System.Convert.ToByte(b, 16));
-        }
-
         private static string Receive(Socket socket)
         {
             var buffer = new byte[256];
@@ -49,9 +44,9 @@ namespace TcpTransmissionTool.Tests
             {
                 device.Send(Encoding.UTF8.GetBytes("RTU&123456&42"));
                 Assert.True(host.WaitForOutput("\"Id\":\"42\""));
-                master.Send(Hex("00 01 00 00 00 06 01 03 00 00 00 02"));
+                master.Send(RuleTests.Hex("00 01 00 00 00 06 01 03 00 00 00 02"));
                 Assert.Equal("01 03 00 00 00 02 C4 0B", Receive(device));
-                device.Send(Hex("01 03 04 00 0A 00 14 DA 3E"));
+                device.Send(RuleTests.Hex("01 03 04 00 0A 00 14 DA 3E"));
                 Assert.Equal("00 01 00 00 00 07 01 03 04 00 0A 00 14", Receive(master));
             }
         }

@@ -6,7 +6,7 @@ namespace TcpTransmissionTool.Tests
     {
         private readonly ModbusRtuSocketProtocol modbus = new ModbusRtuSocketProtocol(null, null, new ServerInfo());
 
-        private static byte[] Hex(string hex)
+        internal static byte[] Hex(string hex)
         {
             return System.Array.ConvertAll(hex.Split(' '), b => System.Convert.ToByte(b, 16));
         }
