@@ -89,10 +89,16 @@ namespace MySqlite
       // it. When a caller has already opened the connection, this call closes the caller's
       // connection too.
       OpenSqlite();
-      SQLiteCommand cmd = new SQLiteCommand(sql, conn);
-      int rows = cmd.ExecuteNonQuery();
-      CloseSqlite();
-      return rows;
+      try
+      {
+        SQLiteCommand cmd = new SQLiteCommand(sql, conn);
+        int rows = cmd.ExecuteNonQuery();
+        return rows;
+      }
+      finally
+      {
+        CloseSqlite();
+      }
     }
     #endregion
     /// <summary>
@@ -143,10 +149,11 @@ namespace MySqlite
         for (int j = 0; j < dt.Columns.Count; j++)
         {
           object value = dt.Rows[i][propertyNames[j]];
-          // A database NULL becomes an empty string. SetValue throws for a property that is not a
-          // string.
-          value = value == DBNull.Value ? string.Empty : value;
-          temp.GetType().GetProperty(propertyNames[j]).SetValue(temp, value, null);
+          // A database NULL becomes an empty string for a string property and the type's default
+          // value for any other property.
+          PropertyInfo property = temp.GetType().GetProperty(propertyNames[j]);
+          value = value == DBNull.Value ? (property.PropertyType == typeof(string) ? string.Empty : null) : value;
+          property.SetValue(temp, value, null);
         }
         listObjs.Add(temp);
       }
@@ -163,7 +170,8 @@ namespace MySqlite
     /// <returns>是否删除成功</returns>
     public bool DropTable(string name)
     {
-      return this.ExecuteSql("drop table " + name) > 0;
+      // DROP TABLE changes no rows, so it reports 0; a failed drop throws.
+      return this.ExecuteSql("drop table " + name) >= 0;
     }
     #endregion
 
@@ -178,11 +186,12 @@ namespace MySqlite
     /// <returns>数据列表</returns>
     public List<T> QueryByName<T>(T obj, string columnName, object value)
     {
-      // Only strings and dates are quoted, with single quotes doubled. Numbers and other values
+      // Only strings and dates are quoted, with single quotes doubled. A date is written as the
+      // ISO8601 text that a DateTime parameter stores on this connection. Numbers and other values
       // are pasted in as their text.
       if (value is string || value is DateTime)
       {
-        value = "'" + value.ToString().Replace("'", "''") + "'";
+        value = "'" + (value is DateTime ? SQLiteConvert.ToString((DateTime)value, SQLiteDateFormats.ISO8601, DateTimeKind.Unspecified, null) : value.ToString()).Replace("'", "''") + "'";
       }
       string where = " where " + columnName + "=" + value + "";
       return this.Query<T>(obj, where);
