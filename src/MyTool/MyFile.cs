@@ -13,6 +13,8 @@ namespace MyTool
         public static Dictionary<string,Dictionary<string,string>> ReadKeyDicValuesFromConfig(string path)
         {
             List<string> lines = ReadLines(path, "//"); // 排除注释行
+            if (lines == null)
+                return null;
             var haveSectionFlag = false;
             var sectionRegex = new Regex(@"^\[([\w]+)\]$");
             var keyRegex = new Regex(@"([\w]+)=(.*)$");
@@ -200,6 +202,7 @@ namespace MyTool
             uint fileSize = (uint)fileStream.Length;
             if (fileSize > MaxFileSize)
             {
+                binFile.Close();
                 throw new Exception("File length is too long,please use other method to read!");
             }
             byte[] bytes = binFile.ReadBytes((int)fileSize);
