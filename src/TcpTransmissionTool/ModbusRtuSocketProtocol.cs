@@ -120,6 +120,10 @@ namespace TcpTransmissionTool
             else
             {
                 userToken.Flag = 4;
+                // 只转换和转发本次收到的 count 个字节
+                byte[] data = new byte[count];
+                Array.Copy(buffer, offset, data, 0, count);
+                buffer = data;
                 Console.WriteLine(MyTools.ByteToHexStr(buffer, " "));
                 if (isModbusMaster)
                 {
