@@ -60,6 +60,15 @@ namespace SocketServer
             StartThread(NotifyLoop);
         }
 
+        public void Stop()
+        {
+            m_listenSocket?.Close();
+            foreach (AsyncSocketUserToken token in AsyncSocketUserTokenList.CopyList())
+            {
+                CloseClientSocket(token);
+            }
+        }
+
         public void SendMessageByIP(string ip, byte[] buffer)
         {
             foreach (AsyncSocketUserToken token in AsyncSocketUserTokenList.CopyList())
@@ -100,7 +109,16 @@ namespace SocketServer
         {
             while (true)
             {
-                Socket socket = m_listenSocket.Accept();
+                Socket socket;
+                try
+                {
+                    socket = m_listenSocket.Accept();
+                }
+                catch (Exception)
+                {
+                    // Stop 关闭了监听
+                    return;
+                }
                 if (AsyncSocketUserTokenList.Count >= m_maxConnections)
                 {
                     socket.Close();

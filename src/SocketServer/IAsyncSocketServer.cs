@@ -18,5 +18,10 @@ namespace SocketServer
         void BuildingProtocol(Action<AsyncSocketServer, AsyncSocketUserToken> buildingProtocol);
 
         void Start();
+
+        /// <summary>
+        /// 关闭监听和所有连接
+        /// </summary>
+        void Stop();
     }
 }

@@ -170,52 +170,57 @@ namespace TcpTransmissionTool
                 // fields.
                 DeviceInfo info = JsonConvert.DeserializeObject<DeviceInfo>(JsonConvert.SerializeObject(data));
 
-                switch ((SocketState)info.State)
+                // Socket threads change the maps while the UI thread reads them, so both take
+                // this lock.
+                lock (Id2DeviceMap)
                 {
-                    // The device is taken out of both maps here, so it is kept in a local variable
-                    // to push its final state after removal.
-                    case SocketState.Disconnect:
-                        info.Id = MyTools.GetDictionaryValue(Ip2IdMap, info.Ip);
-                        Ip2IdMap.Remove(info.Ip);
+                    switch ((SocketState)info.State)
+                    {
+                        // The device is taken out of both maps here, so it is kept in a local variable
+                        // to push its final state after removal.
+                        case SocketState.Disconnect:
+                            info.Id = MyTools.GetDictionaryValue(Ip2IdMap, info.Ip);
+                            Ip2IdMap.Remove(info.Ip);
+                            device = Id2DeviceMap[info.Id];
+                            device.State = info.State;
+                            Id2DeviceMap.Remove(info.Id);
+                            break;
+
+                        // Until login the IP is the device id, so both maps are keyed by the IP.
+                        case SocketState.Connected:
+                            info.Id = info.Ip;
+                            MyTools.AddDictonaryValue(Ip2IdMap, info.Ip, info.Id, true);
+                            MyTools.AddDictonaryValue(Id2DeviceMap, info.Id, info, true);
+                            break;
+
+                        // The entry keyed by the previous id, which is the IP after Connected, is
+                        // dropped and the device is re-keyed under the id read from its login data.
+                        case SocketState.Login:
+                            string temp = Ip2IdMap[info.Ip];
+                            Id2DeviceMap.Remove(temp);
+                            info.Id = info.UpdateIdByLoginData(serverInfo.LoginStringHead());
+                            info.Name = GetDeviceName(info.Id);
+                            MyTools.AddDictonaryValue(Ip2IdMap, info.Ip, info.Id, true);
+                            MyTools.AddDictonaryValue(Id2DeviceMap, info.Id, info, true);
+                            break;
+
+                        // The device must already be in Ip2IdMap, from a Connected or Login event.
+                        case SocketState.ReceiveData:
+                        case SocketState.SendData:
+                            info.Id = MyTools.GetDictionaryValue(Ip2IdMap, info.Ip);
+                            Id2DeviceMap[info.Id].State = info.State;
+                            break;
+                    }
+
+                    // For every state except Disconnect, the device is read back from the map under
+                    // its current id.
+                    if (device == null)
+                    {
                         device = Id2DeviceMap[info.Id];
-                        device.State = info.State;
-                        Id2DeviceMap.Remove(info.Id);
-                        break;
+                    }
 
-                    // Until login the IP is the device id, so both maps are keyed by the IP.
-                    case SocketState.Connected:
-                        info.Id = info.Ip;
-                        MyTools.AddDictonaryValue(Ip2IdMap, info.Ip, info.Id, true);
-                        MyTools.AddDictonaryValue(Id2DeviceMap, info.Id, info, true);
-                        break;
-
-                    // The entry keyed by the previous id, which is the IP after Connected, is
-                    // dropped and the device is re-keyed under the id read from its login data.
-                    case SocketState.Login:
-                        string temp = Ip2IdMap[info.Ip];
-                        Id2DeviceMap.Remove(temp);
-                        info.Id = info.UpdateIdByLoginData(serverInfo.LoginStringHead());
-                        info.Name = GetDeviceName(info.Id);
-                        MyTools.AddDictonaryValue(Ip2IdMap, info.Ip, info.Id, true);
-                        MyTools.AddDictonaryValue(Id2DeviceMap, info.Id, info, true);
-                        break;
-
-                    // The device must already be in Ip2IdMap, from a Connected or Login event.
-                    case SocketState.ReceiveData:
-                    case SocketState.SendData:
-                        info.Id = MyTools.GetDictionaryValue(Ip2IdMap, info.Ip);
-                        Id2DeviceMap[info.Id].State = info.State;
-                        break;
+                    device.LastDataTime = device.UpdateLastDataTime();
                 }
-
-                // For every state except Disconnect, the device is read back from the map under
-                // its current id.
-                if (device == null)
-                {
-                    device = Id2DeviceMap[info.Id];
-                }
-
-                device.LastDataTime = device.UpdateLastDataTime();
 
 
                 // 这里切换线程开始
@@ -250,7 +255,9 @@ namespace TcpTransmissionTool
 
                 SqliteKeyValues.Save(db, "ServerInfo", JsonConvert.SerializeObject(info));//保存配置
 
-                ServerInfoUpdate();
+                // The server is restarted with the new settings; StartTcpServer pushes its state.
+                tcpServert.Stop();
+                StartTcpServer();
             }
 
             return 0;
@@ -259,7 +266,11 @@ namespace TcpTransmissionTool
         [MethodTips("(); 获得当前所有设备信息")]
         public long GetDevicesInfo(IntPtr jsExecState, IntPtr param)
         {
-            DeviceInfo[] devices = Id2DeviceMap.Values.ToArray();
+            DeviceInfo[] devices;
+            lock (Id2DeviceMap)
+            {
+                devices = Id2DeviceMap.Values.ToArray();
+            }
             // Sends every tracked device as one array, so the page can rebuild its full list.
             DeviceInfoUpdate(true, devices);
 
@@ -292,11 +303,14 @@ namespace TcpTransmissionTool
         /// </summary>
         private void DeviceTimeoutTimer_Tick(object sender, EventArgs e)
         {
-            foreach(var v in Id2DeviceMap.Values)
+            lock (Id2DeviceMap)
             {
-                if(v.IsCommunicationTimeout(serverInfo.DeviceOfflineTimeSec))
+                foreach(var v in Id2DeviceMap.Values)
                 {
-                    Console.WriteLine(v.Ip + "连接超时!");
+                    if(v.IsCommunicationTimeout(serverInfo.DeviceOfflineTimeSec))
+                    {
+                        Console.WriteLine(v.Ip + "连接超时!");
+                    }
                 }
             }
         }

@@ -40,6 +40,8 @@ namespace TcpTransmissionTool
         }
         public void Stop()
         {
+            AsyncSocketSvr?.Stop();
+            Started = false;
         }
 
     }

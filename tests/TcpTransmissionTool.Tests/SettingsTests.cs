@@ -10,7 +10,7 @@ namespace TcpTransmissionTool.Tests
     public class SettingsTests
     {
         [Fact]
-        public void SetServerInfoIsSavedAndUsedAtTheNextStart()
+        public void SetServerInfoIsSavedAndRestartsTheServer()
         {
             int newPort = Form2Host.FreePort();
             string dir;
@@ -22,6 +22,10 @@ namespace TcpTransmissionTool.Tests
                 Assert.True(host.WaitForOutput("\"Port\":" + newPort));
                 // the start pushes once, the call without an argument changes nothing
                 Assert.Equal(2, host.Output.Split('\n').Count(l => l.StartsWith("({")));
+                using (var client = Form2Host.Connect("127.0.0.2", newPort))
+                {
+                    Assert.True(client.Connected);
+                }
             }
             var saved = JsonConvert.DeserializeObject<ServerInfo>(SqliteKeyValues.Query(new DbHelper(Path.Combine(dir, "sqlite.data")))["ServerInfo"]);
             Assert.Equal(newPort, saved.Port);
@@ -60,6 +64,19 @@ namespace TcpTransmissionTool.Tests
         }
 
         [Fact]
+        public void QueryByNameFindsADateAndNullReadsAsTheDefault()
+        {
+            DbHelper db = NewDatabase();
+            db.CreateTable(typeof(Reading));
+            var time = new DateTime(2026, 12, 14, 4, 5, 6);
+            db.Insert(new Reading { Time = time, Value = 5 });
+            db.ExecuteSql("INSERT INTO Reading(Time) VALUES(NULL)");
+            Assert.Equal(5, Assert.Single(db.QueryByName(new Reading(), "Time", time)).Value);
+            Assert.Equal(0, db.Query(new Reading(), "where Value is null").Single().Value);
+            Assert.True(db.DropTable("Reading"));
+        }
+
+        [Fact]
         public void QueryGivesAnEmptyListWhenTheColumnsDoNotMatchTheClass()
         {
             var db = new DbHelper(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".data"));
@@ -68,6 +85,18 @@ namespace TcpTransmissionTool.Tests
             db.Insert(new OneColumn.SqliteKeyValues { Key = "a" });
             Assert.Empty(db.Query(new SqliteKeyValues()));
         }
+    }
+}
+
+namespace TcpTransmissionTool.Tests
+{
+    public class Reading
+    {
+        [SqliteColumn(Type = SqliteColumn.DATETIME)]
+        public DateTime Time { get; set; }
+
+        [SqliteColumn(Type = SqliteColumn.INT)]
+        public int Value { get; set; }
     }
 }
 
