@@ -86,10 +86,7 @@ namespace TcpTransmissionTool.Tests
             Assert.Empty(db.Query(new SqliteKeyValues()));
         }
     }
-}
 
-namespace TcpTransmissionTool.Tests
-{
     public class Reading
     {
         [SqliteColumn(Type = SqliteColumn.DATETIME)]
