@@ -112,7 +112,7 @@ namespace MySqlite
       SQLiteCommand cmd = new SQLiteCommand(sql, conn);
       SQLiteDataAdapter ap = new SQLiteDataAdapter(cmd);
       DataTable t = new DataTable();
-      int n=ap.Fill(t);
+      ap.Fill(t);
       CloseSqlite();
       return t;
     }
@@ -261,9 +261,7 @@ namespace MySqlite
       }
       else
       {
-        bool a= Insert(obj) > 0;
-
-        return a;
+        return Insert(obj) > 0;
       }
     }
 
@@ -544,8 +542,7 @@ namespace MySqlite
       // is matched as an empty string.
       string where = " where Key='" + (key ?? string.Empty).Replace("'", "''") + "'";
       //保存
-      bool rs = db.InserOrUpdate(obj, where);
-      return rs;
+      return db.InserOrUpdate(obj, where);
     }
 
     public static Dictionary<string,string> Query(DbHelper db)

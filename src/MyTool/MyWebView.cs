@@ -65,7 +65,7 @@ namespace MyTool
     {
       JsFunMap.Add(name, jsFun);
       jsFunDescMap.Add(name, jsFunDesc ?? "此方法没有描述信息");
-      BindFunction(name, jsFun, (uint)0);
+      BindFunction(name, jsFun, 0);
     }
 
     /// <summary>
@@ -80,9 +80,6 @@ namespace MyTool
         wkeJsNativeFunction jsFun = (wkeJsNativeFunction)Delegate.CreateDelegate(typeof(wkeJsNativeFunction), obj, methodInfos[item]);
         BindJsFun(item, jsFun, desc);
       }
-
-      MethodInfo methodInfo = MyTools.GetMethodInfo(GetType(), "Open");
-
     }
 
     /// <summary>

@@ -56,7 +56,6 @@ namespace TcpTransmissionTool
             // ago returns true.
             DateTime dt = DateTime.Now;
             var lastTime = DateTime.Parse(LastDataTime);
-            var a = (dt - lastTime).TotalSeconds;
             return (dt - lastTime).TotalSeconds > timeout;
         }
     }

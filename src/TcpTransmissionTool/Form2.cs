@@ -196,8 +196,7 @@ namespace TcpTransmissionTool
                         // The entry keyed by the previous id, which is the IP after Connected, is
                         // dropped and the device is re-keyed under the id read from its login data.
                         case SocketState.Login:
-                            string temp = Ip2IdMap[info.Ip];
-                            Id2DeviceMap.Remove(temp);
+                            Id2DeviceMap.Remove(Ip2IdMap[info.Ip]);
                             info.Id = info.UpdateIdByLoginData(serverInfo.LoginStringHead());
                             info.Name = GetDeviceName(info.Id);
                             MyTools.AddDictonaryValue(Ip2IdMap, info.Ip, info.Id, true);
