@@ -67,14 +67,14 @@ namespace MyTool
                             continue;
                         }
                         string[] strs = line.Split('=');
-                        string name = line.Substring(line.IndexOf('=') + 1);
+                        string value = line.Substring(line.IndexOf('=') + 1);
                         if (allMap.ContainsKey(strs[0]))
                         {
-                            allMap[strs[0]] = name;
+                            allMap[strs[0]] = value;
                         }
                         else
                         {
-                            allMap.Add(strs[0], name);
+                            allMap.Add(strs[0], value);
                         }
                     }
                     sr.Close();

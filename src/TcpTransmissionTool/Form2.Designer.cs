@@ -50,7 +50,7 @@ namespace TcpTransmissionTool
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = TITLE;
             this.WindowState = System.Windows.Forms.FormWindowState.Maximized;
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.Form2_Load);
             this.ResumeLayout(false);
 
         }

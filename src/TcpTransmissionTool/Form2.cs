@@ -45,7 +45,7 @@ namespace TcpTransmissionTool
         /// Order matters: InitData loads the saved ServerInfo that StartTcpServer uses, and
         /// InitVeiw creates the View that ServerInfoUpdate calls into.
         /// </summary>
-        private void Form1_Load(object sender, EventArgs e)
+        private void Form2_Load(object sender, EventArgs e)
         {
             InitData();
 

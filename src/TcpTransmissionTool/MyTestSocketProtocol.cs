@@ -18,8 +18,8 @@ namespace TcpTransmissionTool
             string recData = Encoding.UTF8.GetString(buffer, offset, count);
 
             AsyncSocketUserToken userToken = this.m_asyncSocketUserToken;
-            string label1 = userToken.ConnectSocket.RemoteEndPoint.ToString();
-            Console.WriteLine("{0}>{1}", label1, recData);
+            string ip = userToken.ConnectSocket.RemoteEndPoint.ToString();
+            Console.WriteLine("{0}>{1}", ip, recData);
 
             userToken.Tag = recData;
             if (userToken.Flag == 1)
