@@ -527,10 +527,10 @@ namespace MySqlite
   /// </summary>
   public class SqliteKeyValues
   {
-    [SqliteColumn(Type = "VARCHAR(256)" )]
+    [SqliteColumn(Type = SqliteColumn.VARCHAR256 )]
     public string Key { get; set; }
 
-    [SqliteColumn(Type = "TEXT")]
+    [SqliteColumn(Type = SqliteColumn.TEXT)]
     public string Value { get; set; }
 
     public static bool Save(DbHelper db,string key,string value)

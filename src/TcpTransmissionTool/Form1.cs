@@ -14,7 +14,7 @@ namespace TcpTransmissionTool
         private TcpServert tcpServert;
         private MiniblinkBrowser View = null;
         private ServerInfo serverInfo = new ServerInfo();
-        DbHelper db = new DbHelper("sqlite.data");
+        DbHelper db = new DbHelper(SqliteConfig.DB_NAME);
 
         private Dictionary<string, string> configKeyValues = null;
 
@@ -48,7 +48,7 @@ namespace TcpTransmissionTool
 
         private void InitDatabase()
         {
-            if (!MyFile.IsExist("sqlite.data"))
+            if (!MyFile.IsExist(SqliteConfig.DB_NAME))
             {
                 db.CreateDatabase();
             }

@@ -33,7 +33,7 @@ namespace TcpTransmissionTool
 
         private ServerInfo serverInfo = new ServerInfo();
 
-        DbHelper db = new DbHelper("sqlite.data");
+        DbHelper db = new DbHelper(SqliteConfig.DB_NAME);
 
         private Dictionary<string, string> htmlParamMap;
 
@@ -88,7 +88,7 @@ namespace TcpTransmissionTool
 
         private void InitDatabase()
         {
-            if (!MyFile.IsExist("sqlite.data"))
+            if (!MyFile.IsExist(SqliteConfig.DB_NAME))
             {
                 db.CreateDatabase();
             }
@@ -99,7 +99,7 @@ namespace TcpTransmissionTool
 
             // When no "ServerInfo" row is stored, the lookup yields an empty string, and a null
             // result keeps the default ServerInfo from the field initializer.
-            ServerInfo info = JsonConvert.DeserializeObject<ServerInfo>(MyTools.GetDictionaryValue(configKeyValues, "ServerInfo", string.Empty));
+            ServerInfo info = JsonConvert.DeserializeObject<ServerInfo>(MyTools.GetDictionaryValue(configKeyValues, Strings.DB_SERVERINFO_KEY, string.Empty));
 
             if (info != null)
             {
@@ -126,7 +126,7 @@ namespace TcpTransmissionTool
             // State is re-read from the server on every push, so tcpServert must exist before this
             // runs.
             serverInfo.State = tcpServert.Started;
-            string funName = MyTools.GetDictionaryValue(htmlParamMap, "UpdateServerInfo", string.Empty);
+            string funName = MyTools.GetDictionaryValue(htmlParamMap, Strings.HTML_UPDATE_SERVERINFO_FUN, string.Empty);
 
             View.CallJsFunc(funName, JsonConvert.SerializeObject(serverInfo));
         }
@@ -137,7 +137,7 @@ namespace TcpTransmissionTool
         /// </summary>
         private void DeviceInfoUpdate(bool clearHistory, params DeviceInfo[] device)
         {
-            string funName = MyTools.GetDictionaryValue(htmlParamMap, "UpdateDeviceInfo", string.Empty);
+            string funName = MyTools.GetDictionaryValue(htmlParamMap, Strings.HTML_UPDATE_DEVICEINFO_FUN, string.Empty);
 
             if(device.Length > 0)
             {
@@ -252,7 +252,7 @@ namespace TcpTransmissionTool
 
                 serverInfo = info;
 
-                SqliteKeyValues.Save(db, "ServerInfo", JsonConvert.SerializeObject(info));//保存配置
+                SqliteKeyValues.Save(db, Strings.DB_SERVERINFO_KEY, JsonConvert.SerializeObject(info));//保存配置
 
                 // The server is restarted with the new settings; StartTcpServer pushes its state.
                 tcpServert.Stop();
@@ -281,7 +281,7 @@ namespace TcpTransmissionTool
         public long SetServerInfoUpdateFun(IntPtr es, IntPtr param)
         {
 
-            MyTools.AddDictonaryValue(htmlParamMap, "UpdateServerInfo", View.GetJsOneArg<string>(es, 0, string.Empty), true);
+            MyTools.AddDictonaryValue(htmlParamMap, Strings.HTML_UPDATE_SERVERINFO_FUN, View.GetJsOneArg<string>(es, 0, string.Empty), true);
             // The current server state is pushed at once, so the page shows it as soon as it
             // registers.
             ServerInfoUpdate();
@@ -291,7 +291,7 @@ namespace TcpTransmissionTool
         [MethodTips("(fun:string); 设置更新设备数据调用的js方法")]
         public long SetDeviceInfoUpdateFun(IntPtr es, IntPtr param)
         {
-            MyTools.AddDictonaryValue(htmlParamMap, "UpdateDeviceInfo", View.GetJsOneArg<string>(es, 0, string.Empty), true);
+            MyTools.AddDictonaryValue(htmlParamMap, Strings.HTML_UPDATE_DEVICEINFO_FUN, View.GetJsOneArg<string>(es, 0, string.Empty), true);
 
             return 0;
         }
